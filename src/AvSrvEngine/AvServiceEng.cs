@@ -2006,7 +2006,7 @@ namespace AvSrvEngine
             {
                 case "restart_host":
                     Host.Close();
-                    Connect();
+                    ConnectHost();
                     break;
                 case "reload_engine":
                     ReloadEngine();

@@ -9,11 +9,10 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using AvRunner;
-using AvServiceEng;
 using AvSrvEngine.Util;
 using ICSharpCode.SharpZipLib.Zip;
 using Setup;
-using Updater;
+using AvUpdate;
 using File = System.IO.File;
 
 namespace AvSrvEngine

@@ -63,7 +63,7 @@ namespace AvSrvEngine
         {
             Subscriber = OperationContext.Current.GetCallbackChannel<IServiceCallback>();
             var msg = "Service object: " + GetHashCode();
-            Logger.Write("Sending back: " + msg, false);
+            Log.Write("Sending back: " + msg, false);
         }
         
         public void ReportFailure()

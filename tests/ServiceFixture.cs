@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Threading;
+using AvServiceEngine;
+using AvSrvEngine;
+using Xunit;
+
+namespace Security.Tests
+{
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// Starts the service once for all tests, through its own start sequence, with ProgramData in a
+    /// fresh folder; tests then call AvServiceEng on new instances, as WCF's per-call dispatcher does.
+    /// </summary>
+    public class ServiceFixture : AvService
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "SecurityTests");
+
+        public const string EicarText = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+
+        public ServiceFixture()
+        {
+            Directory.CreateDirectory(Root);
+            foreach (var folder in Directory.GetDirectories(Root))
+                Directory.Delete(folder, true);
+            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
+            OnStart(null);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                OnStop();
+            base.Dispose(disposing);
+        }
+
+        /// <summary>A new folder for one test.</summary>
+        public static string NewFolder(string name)
+        {
+            var folder = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static string WriteFile(string folder, string name, string content)
+        {
+            var path = Path.Combine(folder, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        public static string ReadLog()
+        {
+            using (var stream = new FileStream(Engine.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(stream).ReadToEnd();
+        }
+
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+        {
+            var end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+    }
+}
