@@ -1,6 +1,7 @@
 // Stand-in for the scanning engine's wrapper (outside code that can't be had here):
 // AvEngine hands loading and scanning on to Debian's libclamav (package libclamav12) through P/Invoke.
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace AvRunner
@@ -70,14 +71,27 @@ namespace AvRunner
             set { _maxFileSize = value; Check(cl_engine_set_num(_engine, EngineMaxFileSize, (long)value)); }
         }
 
+        /// <summary>
+        /// Loads the signature files of the folder from a copy of them, which clearCache builds from
+        /// again once the caller has removed the originals.
+        /// </summary>
         public void LoadDatabase(string folder, LoadOptions options)
         {
-            _folder = folder;
+            DeleteCopy();
+            _folder = Path.Combine(Path.GetTempPath(), "AvRunner-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_folder);
+            foreach (var file in Directory.GetFiles(folder))
+                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
+            ReloadCopy(options);
+        }
+
+        private void ReloadCopy(LoadOptions options)
+        {
             _loadOptions = options;
             uint signatures = 0;
-            Check(cl_load(folder, _engine, ref signatures, ToDbOptions(options)));
+            Check(cl_load(_folder, _engine, ref signatures, ToDbOptions(options)));
             if (signatures == 0)
-                Fail(EngineError.MALFORMED_DATABASE, "No signatures found in " + folder);
+                Fail(EngineError.MALFORMED_DATABASE, "No signatures found");
             Check(cl_engine_compile(_engine));
         }
 
@@ -87,7 +101,7 @@ namespace AvRunner
             IntPtr name;
             UIntPtr scanned;
             var result = cl_scanfile(path, out name, out scanned, _engine, ref scanOptions);
-            virusName = null;
+            virusName = string.Empty;
             if (result == 1)
             {
                 virusName = Marshal.PtrToStringAnsi(name);
@@ -105,7 +119,7 @@ namespace AvRunner
             if (_tempDir != null) TempDir = _tempDir;
             KeepTempFiles = _keepTempFiles;
             if (_maxFileSize.HasValue) MaxFileSize = _maxFileSize.Value;
-            if (_folder != null) LoadDatabase(_folder, _loadOptions);
+            if (_folder != null) ReloadCopy(_loadOptions);
         }
 
         public void Dispose()
@@ -114,7 +128,15 @@ namespace AvRunner
                 return;
             cl_engine_free(_engine);
             _engine = IntPtr.Zero;
+            DeleteCopy();
             IsDisposed = true;
+        }
+
+        private void DeleteCopy()
+        {
+            if (_folder != null && Directory.Exists(_folder))
+                Directory.Delete(_folder, true);
+            _folder = null;
         }
 
         private void Check(int result)
