@@ -1246,6 +1246,10 @@ namespace AvSrvEngine
             {
                 Log.Write("CLEAN FILE(): FAILED TO SAVE HISTORY FILE: " + ex.Message);
             }
+
+            if (data.CleanResult == CleanAction.Quarantine)
+                OnQuarantineUpdated();
+            OnCleanFileCompleted(data);
         }
 
         public void ScanFolder(List<string> folders, ScanTypes typeOfScan, RunTypes runType)
