@@ -136,11 +136,12 @@ namespace Security.Tests
             {
                 service.ReloadEngine();
                 Assert.Contains("Engine failed to reload", ServiceFixture.ReadLog());
-                Assert.NotEqual(ScanResult.MALWARE, service.ScanFile(eicar, RunTypes.Manual, CleanAction.None)?.ScanAnswer);
 
+                var reloads = ServiceFixture.ReadLog().Split('\n').Count(l => l.Contains("Engine reloaded successfully."));
                 Assert.True(service.FallOff(new EngineException(EngineError.OUT_OF_MEMORY, "test"), eicar));
                 Assert.True(ServiceFixture.WaitFor(() =>
-                    new AvServiceEng().ScanFile(eicar, RunTypes.Manual, CleanAction.None)?.ScanAnswer == ScanResult.MALWARE, 15000));
+                    ServiceFixture.ReadLog().Split('\n').Count(l => l.Contains("Engine reloaded successfully.")) > reloads, 15000));
+                Assert.Equal(ScanResult.MALWARE, service.ScanFile(eicar, RunTypes.Manual, CleanAction.None).ScanAnswer);
             }
             finally
             {

@@ -772,8 +772,11 @@ namespace AvSrvEngine
                 return;
 
             var data = Engine.CreateFileStatusDataSer(result, fileName, virusName);
-            HistoryFile.FoundCount++;
-            HistoryFile.IssueFiles.Add(data);
+            lock (this)
+            {
+                HistoryFile.FoundCount++;
+                HistoryFile.IssueFiles.Add(data);
+            }
 
             data.ScannedSoFar = HistoryFile.TotalScanned;
             ScanDataQueue.Enqueue(data);
