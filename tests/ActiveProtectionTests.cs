@@ -47,24 +47,12 @@ namespace Security.Tests
             WithActiveProtection(() => new AvServiceEng().NotifyExpired());
             Copy(folder, "after-expiry.com", ServiceFixture.EicarText);
 
-            var options = ServiceFixture.WriteFile(ServiceFixture.NewFolder("apoptions"), "options.ini", "ScanAllFiles=False\nExtensions=.EXE|True\n");
-            var service = new AvServiceEng();
-            service.SetOptions(options);
-            try
-            {
+            ServiceFixture.WithOptions("ScanAllFiles=False\nExtensions=.EXE|True\n", options =>
                 WithActiveProtection(() =>
                 {
                     Copy(folder, "not-on-list.com", ServiceFixture.EicarText);
                     Thread.Sleep(2000);
-                });
-            }
-            finally
-            {
-                var defaults = new AvOptions();
-                defaults.Settings.Path = options;
-                defaults.Settings.Save();
-                service.SetOptions(options);
-            }
+                }));
 
             Thread.Sleep(1000);
             Assert.Empty(ReportedFiles(folder));

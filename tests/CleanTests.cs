@@ -101,11 +101,9 @@ namespace Security.Tests
             var folder = ServiceFixture.NewFolder("options");
             ServiceFixture.WriteFile(folder, "a.pdf", ServiceFixture.EicarText);
             ServiceFixture.WriteFile(folder, "b.exe", ServiceFixture.EicarText);
-            var options = ServiceFixture.WriteFile(folder, "options.ini", "ScanPdf=False\nExtensions=.EXE*|True:.TXT|False\n");
             var service = new AvServiceEng();
-            try
+            ServiceFixture.WithOptions("ScanPdf=False\nExtensions=.EXE*|True:.TXT|False\n", options =>
             {
-                service.SetOptions(options);
                 service.ScanFolder(new List<string> { folder }, ScanTypes.CustomScan, RunTypes.Manual);
                 Assert.Equal("b.exe", Path.GetFileName(ScanTests.LastScan().IssueFiles.Single().FileDetails.Name));
                 Assert.True(service.IsOnExtensionsList("x.exe"));
@@ -117,14 +115,7 @@ namespace Security.Tests
                 Assert.Contains("ScanPdf=False", written);
                 Assert.Contains("ScanHtml=True", written);
                 Assert.Contains("Extensions=.EXE*|True:.TXT|False", written);
-            }
-            finally
-            {
-                var defaults = new AvOptions();
-                defaults.Settings.Path = options;
-                defaults.Settings.Save();
-                service.SetOptions(options);
-            }
+            });
         }
 
         [Fact]

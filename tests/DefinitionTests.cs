@@ -25,10 +25,10 @@ namespace Security.Tests
             {
                 WriteDefinition(Path.Combine(source, "20.adb"), "daily.zip", 5870, Zip("daily.hdb", Signature(sample, "Win.Trojan.Update-1")));
                 File.AppendAllText(Path.Combine(source, "index.txt"), "20.adb 5870\n");
-                var reloads = ServiceFixture.ReadLog().Split('\n').Count(l => l.Contains("Engine reloaded successfully."));
+                var reloads = ServiceFixture.LogCount("Engine reloaded successfully.");
                 new AvServiceEng().UpdateDatabase();
                 Assert.True(ServiceFixture.WaitFor(() =>
-                    ServiceFixture.ReadLog().Split('\n').Count(l => l.Contains("Engine reloaded successfully.")) > reloads));
+                    ServiceFixture.LogCount("Engine reloaded successfully.") > reloads));
                 Assert.False(new AvServiceEng().IsUpdateProgressActive());
                 var found = new AvServiceEng().ScanFile(sample, RunTypes.Manual, CleanAction.None);
                 Assert.Equal(ScanResult.MALWARE, found.ScanAnswer);
@@ -108,12 +108,14 @@ namespace Security.Tests
             File.WriteAllText(Path.Combine(db, "7.adb"), "broken");
             WriteDefinition(Path.Combine(db, "_8.adb"), "main2.hdb", 5900, Encoding.ASCII.GetBytes("partial"));
             WriteDefinition(Path.Combine(db, "22.adb"), "escape.zip", 5900, Zip("../escaped.hdb", "x"));
+            WriteDefinition(Path.Combine(db, "23.adb"), "broken.zip", 5900, Encoding.ASCII.GetBytes("PK\u0003\u0004 not a zip"));
 
             var service = new AvServiceEng();
             service.ReloadEngine();
 
             Assert.Equal(AvState.Started, service.GetState());
             Assert.False(File.Exists(Path.Combine(db, "_8.adb")));
+            Assert.False(File.Exists(Path.Combine(db, "23.adb")));
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(db), "escaped.hdb")));
             Assert.Contains("Skipping archive entry outside of database folder: ../escaped.hdb", ServiceFixture.ReadLog());
             Assert.Contains("Failed to read: 7.adb", ServiceFixture.ReadLog());
@@ -137,10 +139,10 @@ namespace Security.Tests
                 service.ReloadEngine();
                 Assert.Contains("Engine failed to reload", ServiceFixture.ReadLog());
 
-                var reloads = ServiceFixture.ReadLog().Split('\n').Count(l => l.Contains("Engine reloaded successfully."));
+                var reloads = ServiceFixture.LogCount("Engine reloaded successfully.");
                 Assert.True(service.FallOff(new EngineException(EngineError.OUT_OF_MEMORY, "test"), eicar));
                 Assert.True(ServiceFixture.WaitFor(() =>
-                    ServiceFixture.ReadLog().Split('\n').Count(l => l.Contains("Engine reloaded successfully.")) > reloads, 15000));
+                    ServiceFixture.LogCount("Engine reloaded successfully.") > reloads, 15000));
                 Assert.Equal(ScanResult.MALWARE, service.ScanFile(eicar, RunTypes.Manual, CleanAction.None).ScanAnswer);
             }
             finally

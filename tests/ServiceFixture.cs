@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using AvServiceEngine;
 using AvSrvEngine;
@@ -57,6 +58,30 @@ namespace Security.Tests
         {
             using (var stream = new FileStream(Engine.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return new StreamReader(stream).ReadToEnd();
+        }
+
+        public static int LogCount(string line)
+        {
+            return ReadLog().Split('\n').Count(l => l.Contains(line));
+        }
+
+        /// <summary>Runs the action with the options the GUI would give in a settings file, then the defaults again.</summary>
+        public static void WithOptions(string settings, Action<string> action)
+        {
+            var path = WriteFile(NewFolder("options"), "options.ini", settings);
+            var service = new AvServiceEng();
+            try
+            {
+                service.SetOptions(path);
+                action(path);
+            }
+            finally
+            {
+                var defaults = new AvOptions();
+                defaults.Settings.Path = path;
+                defaults.Settings.Save();
+                service.SetOptions(path);
+            }
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
