@@ -79,8 +79,7 @@ namespace Security.Tests
 
         private static void WithActiveProtection(System.Action action)
         {
-            if (Directory.Exists(Reports))
-                Directory.Delete(Reports, true);
+            Directory.CreateDirectory(Reports); // kept: Mono's watcher may stop on a watched folder deleted and made again
             new AvServiceEng().SetApEnabled(true);
             try
             {
@@ -93,10 +92,10 @@ namespace Security.Tests
             }
         }
 
-        /// <summary>Copies a file written outside the watched folder into it.</summary>
+        /// <summary>Copies a file written outside the watched drive into it.</summary>
         private static string Copy(string folder, string name, string content)
         {
-            var source = ServiceFixture.WriteFile(Path.Combine(Installation.AppData, "Temp"), name, content);
+            var source = ServiceFixture.WriteFile(Path.GetTempPath(), name, content);
             var target = Path.Combine(folder, name);
             File.Copy(source, target);
             File.Delete(source);
