@@ -79,7 +79,6 @@ namespace Security.Tests
 
         private static void WithActiveProtection(System.Action action)
         {
-            Directory.CreateDirectory(Reports); // kept: Mono's watcher may stop on a watched folder deleted and made again
             new AvServiceEng().SetApEnabled(true);
             try
             {

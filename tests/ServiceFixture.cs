@@ -19,7 +19,11 @@ namespace Security.Tests
     /// </summary>
     public class ServiceFixture : AvService
     {
+        /// <summary>The tests' files: the fixed drive that active protection watches (see README).</summary>
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "SecurityTests");
+
+        /// <summary>The service's data, off the watched drive.</summary>
+        public static readonly string ProgramData = Path.Combine(Path.GetTempPath(), "SecurityData");
 
         public const string EicarText = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
@@ -28,7 +32,9 @@ namespace Security.Tests
             Directory.CreateDirectory(Root);
             foreach (var folder in Directory.GetDirectories(Root))
                 Directory.Delete(folder, true);
-            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
+            if (Directory.Exists(ProgramData))
+                Directory.Delete(ProgramData, true);
+            Environment.SetEnvironmentVariable("ProgramData", ProgramData);
             OnStart(null);
         }
 
