@@ -33,7 +33,7 @@ namespace AvRunner
         private static readonly int InitResult = cl_init(0);
 
         private IntPtr _engine;
-        private string _folder, _tempDir;
+        private string _copyFolder, _tempDir;
         private LoadOptions _loadOptions;
         private uint _keepTempFiles;
         private ulong? _maxFileSize;
@@ -78,18 +78,18 @@ namespace AvRunner
         public void LoadDatabase(string folder, LoadOptions options)
         {
             DeleteCopy();
-            _folder = Path.Combine(Path.GetTempPath(), "AvRunner-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_folder);
+            _copyFolder = Path.Combine(Path.GetTempPath(), "AvRunner-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_copyFolder);
             foreach (var file in Directory.GetFiles(folder))
-                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
-            ReloadCopy(options);
+                File.Copy(file, Path.Combine(_copyFolder, Path.GetFileName(file)));
+            _loadOptions = options;
+            LoadCopy();
         }
 
-        private void ReloadCopy(LoadOptions options)
+        private void LoadCopy()
         {
-            _loadOptions = options;
             uint signatures = 0;
-            Check(cl_load(_folder, _engine, ref signatures, ToDbOptions(options)));
+            Check(cl_load(_copyFolder, _engine, ref signatures, ToDbOptions(_loadOptions)));
             if (signatures == 0)
                 Fail(EngineError.MALFORMED_DATABASE, "No signatures found");
             Check(cl_engine_compile(_engine));
@@ -119,7 +119,7 @@ namespace AvRunner
             if (_tempDir != null) TempDir = _tempDir;
             KeepTempFiles = _keepTempFiles;
             if (_maxFileSize.HasValue) MaxFileSize = _maxFileSize.Value;
-            if (_folder != null) ReloadCopy(_loadOptions);
+            if (_copyFolder != null) LoadCopy();
         }
 
         public void Dispose()
@@ -134,9 +134,9 @@ namespace AvRunner
 
         private void DeleteCopy()
         {
-            if (_folder != null && Directory.Exists(_folder))
-                Directory.Delete(_folder, true);
-            _folder = null;
+            if (_copyFolder != null && Directory.Exists(_copyFolder))
+                Directory.Delete(_copyFolder, true);
+            _copyFolder = null;
         }
 
         private void Check(int result)
