@@ -39,13 +39,6 @@ namespace Security.Tests
                 updater.UpdateFinished += (s, e) => second = e;
                 updater.UpdateDatabase();
                 Assert.True(second.IsAlreadyUpToDate);
-
-                File.Copy(Path.Combine(source, "20.adb"), Path.Combine(source, "21.adb"));
-                File.AppendAllText(Path.Combine(source, "index.txt"), "21.adb 5871\n");
-                new AvServiceEng().UpdateDatabaseNonAsync();
-                Assert.True(File.Exists(Path.Combine(Installation.DatabasePath, "21.adb")));
-                AvServiceEng.Unlock();
-                new AvServiceEng().SetStateToService(AvState.Started);
             });
 
             WithSource(source =>
@@ -54,6 +47,22 @@ namespace Security.Tests
                 new AvServiceEng().UpdateDatabase();
                 Assert.True(ServiceFixture.WaitFor(() => new AvServiceEng().GetState() == AvState.UpdateError));
                 new AvServiceEng().SetStateToService(AvState.Started);
+            });
+        }
+
+        [Fact]
+        public void UpdateDatabaseNonAsyncFinishesTheUpdateAndReloadsTheEngine()
+        {
+            var sample = ServiceFixture.WriteFile(ServiceFixture.NewFolder("nonasync"), "sample.bin", "updated without a thread " + Guid.NewGuid());
+            WithSource(source =>
+            {
+                WriteDefinition(Path.Combine(source, "21.adb"), "nonasync.zip", 5871, Zip("nonasync.hdb", Signature(sample, "Win.Trojan.NonAsync-1")));
+                File.AppendAllText(Path.Combine(source, "index.txt"), "21.adb 5871\n");
+                var service = new AvServiceEng();
+                service.UpdateDatabaseNonAsync();
+
+                Assert.Equal(AvState.Started, service.GetState());
+                Assert.Equal(ScanResult.MALWARE, service.ScanFile(sample, RunTypes.Manual, CleanAction.None).ScanAnswer);
             });
         }
 

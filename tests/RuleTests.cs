@@ -17,6 +17,8 @@ namespace Security.Tests
             Assert.True(parsed.Contains(".doc"));
             Assert.False(parsed.Contains(".exe"));
             Assert.True(parsed.Contains(".jse"));
+            parsed.Add("js");
+            Assert.Equal(new[] { "*.DOC", "*.JS*", "*.js" }, parsed.ToStringArray(true));
             Assert.Empty(new Extensions("").Items);
 
             var defaults = new Extensions();

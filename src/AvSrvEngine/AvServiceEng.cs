@@ -1677,6 +1677,7 @@ namespace AvSrvEngine
             OnAvStateChanged();
 
             var updater = new Updater();
+            updater.UpdateFinished += OnUpdateDatabaseFinished;
             updater.UpdateProgress += OnUpdateDatabaseProgress;
             updater.UpdateDatabase();
         }

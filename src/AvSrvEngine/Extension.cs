@@ -42,7 +42,7 @@ namespace AvSrvEngine
         {
             if (string.IsNullOrEmpty(Name)) return Name;
             if (Name == ".") return "";
-            if (Name[Name.Length - 1] != '.') return "*." + Name;
+            if (Name[0] != '.') return "*." + Name;
             return "*" + Name;
         }
     }
