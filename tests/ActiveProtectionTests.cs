@@ -77,7 +77,7 @@ namespace Security.Tests
             });
         }
 
-        private static void WithActiveProtection(System.Action action)
+        internal static void WithActiveProtection(System.Action action)
         {
             new AvServiceEng().SetApEnabled(true);
             try

@@ -48,6 +48,10 @@ namespace Security.Tests
             Assert.Equal(CleanAction.None, results[unchecked_]);
             Assert.Equal(2, ScanTests.LastScan().CleanedCount);
             Assert.Contains(QuarantinedItems(), i => i.OriginalPath == toQuarantine);
+
+            File.WriteAllText(AvServiceEng.CleanLockFilePath, "");
+            new AvServiceEng().Clean(ServiceFixture.WriteFile(folder, "broken.list", "not a list"));
+            Assert.False(File.Exists(AvServiceEng.CleanLockFilePath));
         }
 
         [Fact]
@@ -69,7 +73,11 @@ namespace Security.Tests
             Assert.Equal(records + 4, Directory.GetFiles(Engine.HistoryFolder).Length);
 
             var restoreList = ServiceFixture.WriteFile(folder, "restore.list", QuarantinedItems().Single(i => i.OriginalPath == first).QuarantinePath);
-            new AvServiceEng().RestoreFromQuarantine(restoreList);
+            ActiveProtectionTests.WithActiveProtection(() =>
+            {
+                new AvServiceEng().RestoreFromQuarantine(restoreList);
+                Assert.True(AvServiceEng.IsApEnabled);
+            });
             Assert.Equal(content, File.ReadAllText(first));
             Assert.False(File.Exists(restoreList));
 

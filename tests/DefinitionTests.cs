@@ -59,10 +59,17 @@ namespace Security.Tests
                 WriteDefinition(Path.Combine(source, "21.adb"), "nonasync.zip", 5871, Zip("nonasync.hdb", Signature(sample, "Win.Trojan.NonAsync-1")));
                 File.AppendAllText(Path.Combine(source, "index.txt"), "21.adb 5871\n");
                 var service = new AvServiceEng();
+                var updates = ServiceFixture.LogCount("Update of defitnitions started...");
+                service.SetStateToService(AvState.ScanStarted);
+                service.UpdateDatabaseNonAsync();
+                Assert.Equal(AvState.ScanStarted, service.GetState()); // queued until the scan ends
+                service.SetStateToService(AvState.Started);
                 service.UpdateDatabaseNonAsync();
 
                 Assert.Equal(AvState.Started, service.GetState());
                 Assert.Equal(ScanResult.MALWARE, service.ScanFile(sample, RunTypes.Manual, CleanAction.None).ScanAnswer);
+                Assert.True(ServiceFixture.WaitFor(() => ServiceFixture.LogCount("Update of defitnitions started...") == updates + 2
+                    && service.GetState() == AvState.Started));
             });
         }
 

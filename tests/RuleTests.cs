@@ -67,6 +67,19 @@ namespace Security.Tests
             Assert.Null(QuarantineItem.Deserialize(data.Take(data.Length - 3).ToArray()));
             Assert.Null(QuarantineItem.Deserialize(new byte[] { 0xFF, 0xFF, 0xFF }));
 
+            var folder = ServiceFixture.NewFolder("metadata");
+            Directory.CreateDirectory(Path.Combine(folder, "metadata"));
+            using (var writer = new BinaryWriter(File.Create(Path.Combine(folder, "metadata", "items.bin"))))
+            {
+                writer.Write(data.Length);
+                writer.Write(data);
+                writer.Write(data.Length);
+                writer.Write(data, 0, data.Length - 3); // cut short by an interrupted write
+            }
+            var quarantine = new Quarantine();
+            Assert.True(quarantine.TryLoadFromMetadata(folder));
+            Assert.Equal("f", quarantine.Items.Single().MalwareDescription);
+
             item.Md5 = null;
             Assert.Null(item.Serialize());
         }

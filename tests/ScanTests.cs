@@ -30,6 +30,22 @@ namespace Security.Tests
 
             Assert.Equal(ScanResult.OK, new AvServiceEng().ScanFile(clean, RunTypes.Manual, CleanAction.None).ScanAnswer);
             Assert.Null(new AvServiceEng().ScanFile(Path.Combine(folder, "missing.exe"), RunTypes.Manual, CleanAction.None));
+            Assert.Equal(AvState.ScanFinished, new AvServiceEng().GetState());
+
+            var kept = ServiceFixture.WriteFile(folder, "kept.com", ServiceFixture.EicarText);
+            var quarantine = Engine.QuarantineFolder;
+            Directory.Move(quarantine, quarantine + ".moved");
+            File.WriteAllText(quarantine, ""); // a quarantine that can't be written to
+            try
+            {
+                Assert.Equal(CleanAction.Error, new AvServiceEng().ScanFile(kept, RunTypes.Manual, CleanAction.Quarantine).CleanResult);
+                Assert.True(File.Exists(kept));
+            }
+            finally
+            {
+                File.Delete(quarantine);
+                Directory.Move(quarantine + ".moved", quarantine);
+            }
 
             var quarantined = new AvServiceEng().ScanFile(eicar, RunTypes.Manual, CleanAction.Quarantine);
             Assert.Equal(CleanAction.Quarantine, quarantined.CleanResult);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -588,6 +589,7 @@ namespace AvSrvEngine
                     while (f.Length == 0 && --attempts > 0)
                     {
                         Thread.Sleep(100);
+                        f.Refresh();
                     }
                 }
                 catch {}
@@ -1013,6 +1015,8 @@ namespace AvSrvEngine
                 }
                 catch
                 {
+                    State = AvState.ScanFinished;
+                    OnAvStateChanged();
                     return null;
                 }
                 var data = Engine.CreateFileStatusDataSer(status, filePath, virusname);
@@ -1081,6 +1085,8 @@ namespace AvSrvEngine
                 }
                 break;
             }
+            if (attempt == 0)
+                return false;
 
             var fileName = data.FileDetails.Name;
             var result = FileOperation.SilentDelete(fileName);
@@ -1129,6 +1135,11 @@ namespace AvSrvEngine
             catch (Exception ex)
             {
                 Log.Write("FAILED TO DESERIALIZE OBJECT: " + ex.Message);
+            }
+            if (arrayList == null)
+            {
+                FileOperation.SilentDelete(CleanLockFilePath);
+                return;
             }
 
             for (int i = 0; i < arrayList.Count; i++)
@@ -1453,6 +1464,7 @@ namespace AvSrvEngine
 
         public void RestoreFromQuarantine(string path)
         {
+            var apEnabled = Settings.ApEnabled;
             try
             {
                 SetApEnabled(false);
@@ -1485,7 +1497,7 @@ namespace AvSrvEngine
             }
             finally
             {
-                SetApEnabled(Settings.ApEnabled);
+                SetApEnabled(apEnabled);
                 try
                 {
                     File.Delete(path);
@@ -1588,7 +1600,7 @@ namespace AvSrvEngine
         {
             object obj = null;
 
-            var formatter = new BinaryFormatter();
+            var formatter = new BinaryFormatter { Binder = new FileStatusDataBinder() };
 
             try
             {
@@ -1607,6 +1619,24 @@ namespace AvSrvEngine
                 return null;
 
             return (List<FileStatusData>)obj;
+        }
+
+        /// <summary>Lets DeserializeValues make only the types of a FileStatusData list.</summary>
+        private sealed class FileStatusDataBinder : SerializationBinder
+        {
+            private static readonly Type[] Types =
+            {
+                typeof(List<FileStatusData>), typeof(FileStatusData), typeof(FileDetails), typeof(MalwareInfo),
+                typeof(AvRunner.ScanResult), typeof(CleanAction)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Types.FirstOrDefault(t => t.FullName == typeName);
+                if (type == null)
+                    throw new SerializationException("Not a FileStatusData list: " + typeName);
+                return type;
+            }
         }
 
         public static void SerializeValues(string path, List<FileStatusData> values)
@@ -1638,9 +1668,11 @@ namespace AvSrvEngine
             if (State == AvState.Updating || State == AvState.ReloadingEngine)
                 return;
 
-            if (State == AvState.ScanStarted && !PendingOperationsQueue.Contains(PendingOperations.UpdateDatabase))
+            if (State == AvState.ScanStarted)
             {
-                PendingOperationsQueue.Enqueue(PendingOperations.UpdateDatabase);
+                if (!PendingOperationsQueue.Contains(PendingOperations.UpdateDatabase))
+                    PendingOperationsQueue.Enqueue(PendingOperations.UpdateDatabase);
+                return;
             }
 
             var isSuccess = Lock();
@@ -1663,9 +1695,11 @@ namespace AvSrvEngine
             if (State == AvState.Updating || State == AvState.ReloadingEngine)
                 return;
 
-            if (State == AvState.ScanStarted && !PendingOperationsQueue.Contains(PendingOperations.UpdateDatabase))
+            if (State == AvState.ScanStarted)
             {
-                PendingOperationsQueue.Enqueue(PendingOperations.UpdateDatabase);
+                if (!PendingOperationsQueue.Contains(PendingOperations.UpdateDatabase))
+                    PendingOperationsQueue.Enqueue(PendingOperations.UpdateDatabase);
+                return;
             }
 
             var isSuccess = Lock();
@@ -2026,6 +2060,8 @@ namespace AvSrvEngine
         {
             try
             {
+                foreach (var timer in new[] { aTimer, apRepeatTimer, apWaithingTimer, apDownloadTimer, pendingOperationsTimer })
+                    if (timer != null) timer.Dispose();
                 aTimer = null;
                 apRepeatTimer = null;
                 apWaithingTimer = null;

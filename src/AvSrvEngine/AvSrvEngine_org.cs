@@ -124,7 +124,9 @@ namespace AvSrvEngine
                                 // end-of-stream at a record boundary.
                                 int length = reader.ReadInt32();
                                 var data = reader.ReadBytes(length);
-                                items.Add(QuarantineItem.Deserialize(data));
+                                var item = QuarantineItem.Deserialize(data);
+                                if (item != null)
+                                    items.Add(item);
                             }
                             catch
                             {

@@ -49,6 +49,7 @@ namespace AvSrvEngine.Util
             while (true)
             {
                 try { return File.ReadAllText(CommandFileToWatch); }
+                catch (FileNotFoundException) { return string.Empty; }
                 catch (IOException) { Thread.Sleep(100); }
             }
         }  
@@ -95,6 +96,7 @@ namespace AvSrvEngine.Util
                     _watcher.EnableRaisingEvents = false;
                     _watcher.Created -= OnCommand;
                     DeleteCommand();
+                    _watcher.Dispose();
                     _watcher = null;
                 }
                 disposed = true;
