@@ -43,9 +43,9 @@ namespace AvSrvEngine
         private static readonly ConcurrentQueue<FileStatusData> ScanDataQueue = new ConcurrentQueue<FileStatusData>();
         private static readonly ConcurrentQueue<string> FilesToScanQueue = new ConcurrentQueue<string>();
 
-        private static Timer aTimer = new Timer();
+        private static Timer apTimer = new Timer();
         private static Timer apRepeatTimer = new Timer();
-        private static Timer apWaithingTimer = new Timer();
+        private static Timer apWaitingTimer = new Timer();
         private static Timer apDownloadTimer = new Timer();
         private static Timer pendingOperationsTimer = new Timer();
 
@@ -66,7 +66,7 @@ namespace AvSrvEngine
         private static Quarantine Quarantine;
         private static AlwaysAllowed WhiteList;
 
-        private static readonly HashSet<String> IngoreOnce = new HashSet<string>();
+        private static readonly HashSet<String> IgnoreOnce = new HashSet<string>();
         private static volatile AvState State;
 
         private static volatile bool IsApBusy;
@@ -318,16 +318,16 @@ namespace AvSrvEngine
             Log.Write("Loading whitelist...");
             WhiteList = AlwaysAllowed.Load(null);
 
-            aTimer.Elapsed += OnApTimerEvent;
-            aTimer.AutoReset = true;
-            aTimer.Interval = 30;
+            apTimer.Elapsed += OnApTimerEvent;
+            apTimer.AutoReset = true;
+            apTimer.Interval = 30;
             
             apRepeatTimer.Elapsed += OnApRepeatedEvent;
             apRepeatTimer.Interval = 100;
             
-            apWaithingTimer.Elapsed += CheckWaithingFiles;
-            apWaithingTimer.AutoReset = true;
-            apWaithingTimer.Interval = 530;
+            apWaitingTimer.Elapsed += CheckWaitingFiles;
+            apWaitingTimer.AutoReset = true;
+            apWaitingTimer.Interval = 530;
 
             apDownloadTimer.Elapsed += OnDownloadTimedEvent;
             apDownloadTimer.Interval = 350;
@@ -352,7 +352,7 @@ namespace AvSrvEngine
             return true;
         }
 
-        private void CheckWaithingFiles(object sender, System.Timers.ElapsedEventArgs e)
+        private void CheckWaitingFiles(object sender, System.Timers.ElapsedEventArgs e)
         {
             if ((WaitingFiles.Count == 0) || (State == AvState.ReloadingEngine) || (State == AvState.Initializing) ||
                 (State == AvState.ReloadingEngine) || (State == AvState.Initializing) || IsTimerBusy || IsApBusy ||
@@ -690,7 +690,7 @@ namespace AvSrvEngine
 
         public void QueueIncomingFiles(String path)
         {
-            apWaithingTimer.Stop();
+            apWaitingTimer.Stop();
             try
             {
                 if (!File.Exists(path)) return;
@@ -703,7 +703,7 @@ namespace AvSrvEngine
             }
             catch (Exception) { } // throws when the user is copying the file from a DVD to the hard drive
             finally {
-                apWaithingTimer.Start();
+                apWaitingTimer.Start();
             }
         }
 
@@ -741,7 +741,7 @@ namespace AvSrvEngine
                 return;
             }
 
-            if (IngoreOnce.Remove(fileName))
+            if (IgnoreOnce.Remove(fileName))
                 return;
 
             IsApBusy = true;
@@ -1432,14 +1432,14 @@ namespace AvSrvEngine
                 Log.Write("ACTIVE PROTECTION DISABLED");
             }
 
-            if (aTimer != null)
-                aTimer.Enabled = enable;
+            if (apTimer != null)
+                apTimer.Enabled = enable;
 
             if (apRepeatTimer != null)
                 apRepeatTimer.Enabled = enable;
 
-            if (apWaithingTimer != null) 
-                apWaithingTimer.Enabled = enable;
+            if (apWaitingTimer != null) 
+                apWaitingTimer.Enabled = enable;
         }
 
         public void NotifyExpired()
@@ -1478,7 +1478,7 @@ namespace AvSrvEngine
                     try
                     {
                         var item = Quarantine.GetItem(id);
-                        IngoreOnce.Add(item.OriginalPath);
+                        IgnoreOnce.Add(item.OriginalPath);
                         Quarantine.Restore(id);
                         OnQuarantineRestoreProgress(item.OriginalPath, (i*100)/itemIds.Length);
                     }
@@ -2060,11 +2060,11 @@ namespace AvSrvEngine
         {
             try
             {
-                foreach (var timer in new[] { aTimer, apRepeatTimer, apWaithingTimer, apDownloadTimer, pendingOperationsTimer })
+                foreach (var timer in new[] { apTimer, apRepeatTimer, apWaitingTimer, apDownloadTimer, pendingOperationsTimer })
                     if (timer != null) timer.Dispose();
-                aTimer = null;
+                apTimer = null;
                 apRepeatTimer = null;
-                apWaithingTimer = null;
+                apWaitingTimer = null;
                 apDownloadTimer = null;
                 pendingOperationsTimer = null;
                 AbortScan();
