@@ -355,8 +355,7 @@ namespace AvSrvEngine
         private void CheckWaitingFiles(object sender, System.Timers.ElapsedEventArgs e)
         {
             if ((WaitingFiles.Count == 0) || (State == AvState.ReloadingEngine) || (State == AvState.Initializing) ||
-                (State == AvState.ReloadingEngine) || (State == AvState.Initializing) || IsTimerBusy || IsApBusy ||
-                IsApBusy)
+                IsTimerBusy || IsApBusy)
             {
                 return;
             }
@@ -492,7 +491,7 @@ namespace AvSrvEngine
                         }
                     }
                     ReportApFileStatusData(status, fileName, virusname);
-                };
+                }
             }
             catch (EngineException eex)
             {
@@ -550,7 +549,7 @@ namespace AvSrvEngine
                 if (status == AvRunner.ScanResult.MALWARE)
                 {
                     ReportApFileStatusData(status, fileName, virusname);
-                };
+                }
             }
             catch (EngineException eex)
             {
@@ -598,7 +597,7 @@ namespace AvSrvEngine
                 if (status == AvRunner.ScanResult.MALWARE)
                 {
                     ReportApFileStatusData(status, fileName, virusname);
-                };
+                }
             }
             catch (EngineException eex)
             {
@@ -694,8 +693,7 @@ namespace AvSrvEngine
             try
             {
                 if (!File.Exists(path)) return;
-                long length = 0;
-                length = new FileInfo(path).Length;
+                var length = new FileInfo(path).Length;
                 var extension = Path.GetExtension(path);
                 if (length != 0 || extension.Equals(".part") || extension.Equals(".crdownload") || extension.Equals(".partial")) return;
                 var wfd = new WaitingFileData {Path = path, FileSize = length};
@@ -959,7 +957,7 @@ namespace AvSrvEngine
                 InstanceId = guid;
                 CommMgr.GetSubscriber();
                 Log.Write(string.Format("NEW SUBSCRIBER: {0}", guid));
-                Log.Write(string.Format("Current state: " + State));
+                Log.Write("Current state: " + State);
                 return true;
             }
 
@@ -984,7 +982,7 @@ namespace AvSrvEngine
 
         public void UnSubscribe()
         {
-            Log.Write(string.Format("UNSUBSCRIBED"));
+            Log.Write("UNSUBSCRIBED");
             pendingOperationsTimer.Stop();
             CommMgr.Unsubscribe();
         }
@@ -1041,7 +1039,7 @@ namespace AvSrvEngine
 
                     if (data.CleanResult != CleanAction.Error && data.CleanResult != CleanAction.None)
                         history.CleanedCount = 1;
-                };
+                }
 
                 history.Save();
 
@@ -1675,8 +1673,7 @@ namespace AvSrvEngine
                 return;
             }
 
-            var isSuccess = Lock();
-            if (!isSuccess)
+            if (!Lock())
                 return;
 
             Log.Write("Update of defitnitions started...");
@@ -1702,8 +1699,7 @@ namespace AvSrvEngine
                 return;
             }
 
-            var isSuccess = Lock();
-            if (!isSuccess)
+            if (!Lock())
                 return;
 
             Log.Write("Update of defitnitions started...");
@@ -1842,9 +1838,7 @@ namespace AvSrvEngine
                 return;
             }
 
-            var isSuccess = Lock();
-
-            if (!isSuccess)
+            if (!Lock())
                 return;
             
             Log.Write("Reloading engine...");
@@ -1922,8 +1916,7 @@ namespace AvSrvEngine
                     return;
 
                 string fileName;
-                var fileRetrieved = FilesToScanQueue.TryDequeue(out fileName);
-                if (!fileRetrieved)
+                if (!FilesToScanQueue.TryDequeue(out fileName))
                 {
                     Thread.Sleep(0);
                     continue;
@@ -1951,7 +1944,7 @@ namespace AvSrvEngine
                     if (result == AvRunner.ScanResult.MALWARE)
                     {
                         ReportFileStatusData(result, fileName, virusname);
-                    };
+                    }
                 }
                 catch (EngineException eex)
                 {
@@ -1972,9 +1965,7 @@ namespace AvSrvEngine
             while (!ScanDataQueue.IsEmpty || !IsThreadQueueFinished)
             {
                 FileStatusData data;
-                var dataDequeued = ScanDataQueue.TryDequeue(out data);
-
-                if (!dataDequeued)
+                if (!ScanDataQueue.TryDequeue(out data))
                 {
                     Thread.Sleep(0);
                     continue;
@@ -2099,7 +2090,7 @@ namespace AvSrvEngine
             }
             catch (Exception ex)
             {
-                Log.Write(String.Format("Close: "+ex.Message));
+                Log.Write("Close: "+ex.Message);
             }
         }
 
