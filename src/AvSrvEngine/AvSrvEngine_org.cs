@@ -245,12 +245,12 @@ namespace AvSrvEngine
         /// </summary>
         public void Add(FileStatusData data)
         {
-            string fP = data.FileDetails.Name; // filePath
+            string filePath = data.FileDetails.Name;
             byte[] md5 = null;
 
             using (var md5Hash = MD5.Create())
-            using (FileStream fsF = File.OpenRead(fP))
-                md5 = md5Hash.ComputeHash(fsF);
+            using (FileStream source = File.OpenRead(filePath))
+                md5 = md5Hash.ComputeHash(source);
 
             // Stored under a fresh GUID name, so two files with the same original path never
             // collide in the quarantine folder.
@@ -258,7 +258,7 @@ namespace AvSrvEngine
 
             QuarantineItem item = new QuarantineItem
                                       {
-                                          OriginalPath = fP,
+                                          OriginalPath = filePath,
                                           QuarantinePath = quarantinedFile,
                                           DateAdded = DateTime.Now.ToBinary(),
                                           Md5 = BitConverter.ToString(md5),
@@ -270,16 +270,15 @@ namespace AvSrvEngine
                                       };
 
             // open source
-            using (FileStream fs = new FileStream(fP, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (FileStream to = new FileStream(quarantinedFile, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
             {
                 // Serialize returns null when any string field is null, because
                 // BinaryWriter.Write(string) rejects null. In that case nothing is written and the
                 // item is not added to the list.
-                var serialize = item.Serialize();
-                if (serialize == null)
+                var header = item.Serialize();
+                if (header == null)
                     return;
-                var header = serialize;
                 // Quarantine file layout: a 4-byte little-endian header length, then the
                 // serialized QuarantineItem, then the original content with every byte XORed with
                 // 0x33. GetFromHeader and RestoreFromQuarantine read it back in exactly this
@@ -377,14 +376,13 @@ namespace AvSrvEngine
         {
             using (FileStream fs = new FileStream(quarantineFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                QuarantineItem h = GetFromHeader(fs);
-                string tPath = h.OriginalPath;
+                QuarantineItem item = GetFromHeader(fs);
 
-                string dirPath = Path.GetDirectoryName(h.OriginalPath);
+                string dirPath = Path.GetDirectoryName(item.OriginalPath);
                 if (!Directory.Exists(dirPath))
                     Directory.CreateDirectory(dirPath);
 
-                using (FileStream goF = new FileStream(tPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                using (FileStream restored = new FileStream(item.OriginalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
                 {
                     var buffer = new byte[1024];
                     int l;
@@ -394,7 +392,7 @@ namespace AvSrvEngine
                         for (int i = 0; i < buffer.Length; i++)
                             buffer[i] = (byte) (buffer[i] ^ 0x33);
 
-                        goF.Write(buffer, 0, l);
+                        restored.Write(buffer, 0, l);
                     }
                 }
             }
@@ -405,16 +403,16 @@ namespace AvSrvEngine
         /// the XORed content straight on from the same stream. Returns null if fewer than 4 length
         /// bytes or fewer than `length` header bytes can be read.
         /// </summary>
-        private static QuarantineItem GetFromHeader(FileStream fr)
+        private static QuarantineItem GetFromHeader(FileStream stream)
         {
             // size is written first: backwards compatibility && performance
-            byte[] hLen = new byte[4];
-            if (fr.Read(hLen, 0, 4) != 4)
+            byte[] lengthBytes = new byte[4];
+            if (stream.Read(lengthBytes, 0, 4) != 4)
                 return null;
-            int length = BitConverter.ToInt32(hLen, 0);
+            int length = BitConverter.ToInt32(lengthBytes, 0);
 
             byte[] header = new byte[length];
-            if (fr.Read(header, 0, length) == length)
+            if (stream.Read(header, 0, length) == length)
                 return QuarantineItem.Deserialize(header);
             return null;
         }
