@@ -631,9 +631,9 @@ namespace AvSrvEngine
                     // ignored, and TempDir is then left unchanged.
                     try
                     {
-                        DirectoryInfo df = new DirectoryInfo(path);
-                        df.Create();
-                        df.Attributes = FileAttributes.Hidden;
+                        DirectoryInfo dirInfo = new DirectoryInfo(path);
+                        dirInfo.Create();
+                        dirInfo.Attributes = FileAttributes.Hidden;
                         Instance.TempDir = path;
                     }
                     catch
@@ -645,7 +645,7 @@ namespace AvSrvEngine
             }
 
 
-            if (options.RawScan = options.RawScan)
+            if (options.RawScan)
                 return;
 
             ScanOptions = 0;
@@ -961,7 +961,7 @@ namespace AvSrvEngine
                     }
 
 
-                    DefinitionFile firstPatchFile = null;
+                    DefinitionFile lastPatchFile = null;
                     // Patches are chosen by the first character only, so "1.adb" and "12.adb" both
                     // pick up every "1*.patch".
                     var patches = Directory.GetFiles(dbFolder, fileName[0] + "*.patch");
@@ -969,12 +969,12 @@ namespace AvSrvEngine
                     {
                         // Overwritten on each pass, so Repack receives the result of the last
                         // ApplyPatch call. That result can be null.
-                        firstPatchFile = ApplyPatch(patch);
+                        lastPatchFile = ApplyPatch(patch);
                     }
 
-                    if (firstPatchFile != null)
+                    if (lastPatchFile != null)
                     {
-                        file.Repack(firstPatchFile);
+                        file.Repack(lastPatchFile);
                     }
                 }
             }
@@ -1024,21 +1024,21 @@ namespace AvSrvEngine
                 // Entry names have the form "target@suffix", e.g. "main.adb@1" patches "main.adb".
                 // A name without '@' makes Remove(-1) throw, and the exception reaches the
                 // caller's catch.
-                var sFile = Path.Combine(dbFolder, fileName.Remove(fileName.IndexOf("@")));
+                var targetFile = Path.Combine(dbFolder, fileName.Remove(fileName.IndexOf("@")));
                 var patchFile = Path.Combine(dbFolder, fileName);
 
                 // Both the target and the patch file are checked, so a name containing ".." cannot
                 // reach files outside dbFolder.
-                if (!IsInsideFolder(dbFolder, sFile) || !IsInsideFolder(dbFolder, patchFile))
+                if (!IsInsideFolder(dbFolder, targetFile) || !IsInsideFolder(dbFolder, patchFile))
                 {
                     Log.Write("Skipping patch entry outside of database folder: " + fileName);
                     continue;
                 }
 
-                if (File.Exists(sFile))
+                if (File.Exists(targetFile))
                 {
-                    Log.Write("Applying: " + Path.GetFileName(Path.GetFileName(patchPath)));
-                    Diff.Patch(sFile, patchFile);
+                    Log.Write("Applying: " + Path.GetFileName(patchPath));
+                    Diff.Patch(targetFile, patchFile);
 
                     // The extracted patch entry is deleted only if its target existed. Otherwise
                     // it stays in the folder.
