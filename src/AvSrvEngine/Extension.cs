@@ -143,7 +143,7 @@ namespace AvSrvEngine
         // IEnumerable
         public IEnumerator<Extension> GetEnumerator()
         {
-            return (IEnumerator<Extension>) Items.GetEnumerator();
+            return Items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
