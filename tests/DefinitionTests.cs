@@ -60,14 +60,15 @@ namespace Security.Tests
                 File.AppendAllText(Path.Combine(source, "index.txt"), "21.adb 5871\n");
                 var service = new AvServiceEng();
                 var updates = ServiceFixture.LogCount("Update of defitnitions started...");
-                service.SetStateToService(AvState.ScanStarted);
-                service.UpdateDatabaseNonAsync();
-                Assert.Equal(AvState.ScanStarted, service.GetState()); // queued until the scan ends
-                service.SetStateToService(AvState.Started);
                 service.UpdateDatabaseNonAsync();
 
                 Assert.Equal(AvState.Started, service.GetState());
                 Assert.Equal(ScanResult.MALWARE, service.ScanFile(sample, RunTypes.Manual, CleanAction.None).ScanAnswer);
+                service.SetStateToService(AvState.ScanStarted);
+                service.UpdateDatabaseNonAsync();
+                Assert.Equal(AvState.ScanStarted, service.GetState()); // queued until the scan ends
+                Assert.Equal(updates + 1, ServiceFixture.LogCount("Update of defitnitions started..."));
+                service.SetStateToService(AvState.Started);
                 Assert.True(ServiceFixture.WaitFor(() => ServiceFixture.LogCount("Update of defitnitions started...") == updates + 2
                     && service.GetState() == AvState.Started));
             });
