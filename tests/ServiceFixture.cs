@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using AvServiceEngine;
@@ -41,8 +42,27 @@ namespace Security.Tests
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
                 OnStop();
+                ReleasePipeListeners();
+            }
             base.Dispose(disposing);
+        }
+
+        /// <summary>
+        /// Mono's named-pipe listener leaves a closed host's WaitForConnection blocked, and a thread blocked
+        /// there can crash Mono when xunit unloads the test domain: connect once so that it returns.
+        /// </summary>
+        private static void ReleasePipeListeners()
+        {
+            try
+            {
+                using (var client = new NamedPipeClientStream(".", Engine.LabelNameNoSpace))
+                    client.Connect(500);
+            }
+            catch (Exception ex) when (ex is TimeoutException || ex is IOException)
+            {
+            }
         }
 
         /// <summary>A new folder for one test.</summary>
